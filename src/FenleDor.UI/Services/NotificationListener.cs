@@ -215,7 +215,7 @@ public sealed class NotificationListener : IDisposable
         }
     }
 
-    private static async Task<byte[]> ReadFrameAsync(Stream stream, CancellationToken ct)
+    internal static async Task<byte[]> ReadFrameAsync(Stream stream, CancellationToken ct)
     {
         var lenBuf = new byte[4];
         await ReadExactAsync(stream, lenBuf, ct);

@@ -1,3 +1,4 @@
+using System.Collections.ObjectModel;
 using System.ComponentModel;
 using System.Text.Json.Nodes;
 using System.Threading.Tasks;
@@ -25,6 +26,100 @@ public partial class QuarantineItem : ObservableObject
     public string Risk { get; set; } = "High";
     public string FileSize { get; set; } = "—";
     public string Action { get; set; } = Strings.Quarantine_Quarantined;
+}
+
+/// <summary>Quarantine page: the service's quarantined files, restored or deleted by their ids.</summary>
+public partial class QuarantineViewModel : ObservableObject, INavigationAware
+{
+    private readonly ServiceClient _service;
+    private readonly MainViewModel _mainVm;
+
+    public ObservableCollection<QuarantineItem> Items { get; } = new();
+
+    [ObservableProperty]
+    private string statusText = "";
+
+    public QuarantineViewModel(ServiceClient service, MainViewModel mainVm)
+    {
+        _service = service;
+        _mainVm = mainVm;
+    }
+
+    public void OnNavigatedTo() => _ = RefreshAsync();
+
+    [RelayCommand]
+    private async Task RefreshAsync()
+    {
+        try
+        {
+            var list = await _service.CallAsync("ListQuarantine") as JsonArray;
+            Items.Clear();
+            foreach (var node in list ?? [])
+            {
+                if (node is null) continue;
+                Items.Add(new QuarantineItem
+                {
+                    Id = (string?)node["id"] ?? "",
+                    OriginalPath = (string?)node["originalPath"] ?? "",
+                    ThreatName = (string?)node["threatName"] ?? "",
+                    Sha256 = (string?)node["sha256"] ?? "",
+                    QuarantinedAt = (string?)node["quarantinedAt"] ?? "",
+                    FileSize = FileSizeText.Format((long?)node["size"] ?? 0),
+                });
+            }
+            StatusText = "";
+        }
+        catch (Exception)
+        {
+            StatusText = Strings.Quarantine_Unreachable;
+        }
+    }
+
+    [RelayCommand]
+    private Task RestoreSelectedAsync() => ApplyToEachAsync(Items.Where(i => i.IsChecked).ToList(), "RestoreQuarantine",
+        Strings.Quarantine_RestoredItems, Strings.Quarantine_RestoreFailed);
+
+    [RelayCommand]
+    private Task DeleteSelectedAsync() => ApplyToEachAsync(Items.Where(i => i.IsChecked).ToList(), "DeleteQuarantine",
+        Strings.Quarantine_DeletedItems, Strings.Quarantine_DeleteFailed);
+
+    [RelayCommand]
+    private Task EmptyQuarantineAsync() => ApplyToEachAsync(Items.ToList(), "DeleteQuarantine",
+        Strings.Quarantine_Emptied, Strings.Quarantine_EmptyFailed);
+
+    [RelayCommand]
+    private void SelectAll()
+    {
+        foreach (var item in Items) item.IsChecked = true;
+    }
+
+    [RelayCommand]
+    private void DeselectAll()
+    {
+        foreach (var item in Items) item.IsChecked = false;
+    }
+
+    [RelayCommand]
+    private void OpenDetail(QuarantineItem item) => _mainVm.NavigateToQuarantineDetail(item);
+
+    /// <summary>Calls <paramref name="method"/> once per item, then reloads the list.</summary>
+    private async Task ApplyToEachAsync(List<QuarantineItem> items, string method, string doneFormat, string failedFormat)
+    {
+        if (items.Count == 0) return;
+        string status;
+        try
+        {
+            foreach (var item in items)
+                await _service.CallAsync(method, new JsonObject { ["id"] = item.Id });
+            status = string.Format(doneFormat, items.Count);
+        }
+        catch (Exception ex)
+        {
+            status = string.Format(failedFormat, ex.Message);
+        }
+        await RefreshAsync();
+        StatusText = status;
+    }
 }
 
 /// <summary>Real-Time Protection page ViewModel.</summary>
@@ -290,4 +385,12 @@ public partial class ScanLogEntry : ObservableObject
 
     [ObservableProperty]
     private bool isActive;
+}
+
+/// <summary>State of one Scan Log entry.</summary>
+public enum ScanLogStatus
+{
+    Scanning,
+    Clean,
+    Threat,
 }
