@@ -23,6 +23,7 @@ public sealed partial class StubService
     private readonly List<Detection> _detections = [];
     private readonly List<ScanRecord> _scans = [];
     private readonly List<FileSystemWatcher> _watchers = [];
+    private readonly HashSet<string> _restored = new(StringComparer.OrdinalIgnoreCase); // real-time protection leaves these alone
     private volatile ScanRun? _scan; // the running scan, or the last one
     private volatile bool _rtpEnabled;
     private long _rtpBlockedTotal, _rtpBlockedToday, _rtpLastThreatTime;
@@ -114,7 +115,7 @@ public sealed partial class StubService
             await Progress(true);
             foreach (var file in EnumerateFiles(run.Paths))
             {
-                while (run.Paused) await Task.Delay(100, ct);
+                while (run.Paused) { await Progress(false); await Task.Delay(100, ct); }
                 ct.ThrowIfCancellationRequested();
                 run.CurrentPath = file;
                 await Progress(false);
@@ -130,6 +131,7 @@ public sealed partial class StubService
                 rec.FilesScanned++;
                 if (!infected) continue;
                 rec.ThreatsFound++;
+                await Progress(true); // names the infected file before its threatFound
                 var action = HandleThreat(file, rec.ScanType);
                 await BroadcastAsync("scan.threatFound", new JsonObject { ["scanId"] = rec.ScanId, ["path"] = file, ["threatName"] = ThreatName, ["action"] = action });
             }
@@ -243,6 +245,7 @@ public sealed partial class StubService
         lock (_rtpLock) // one check at a time, so a file is never quarantined twice
         {
             if (!_rtpEnabled || IsUnder(path, _qDir) || !File.Exists(path)) return;
+            lock (_restored) if (_restored.Contains(path)) return;
             for (int attempt = 0; ; attempt++)
             {
                 try
@@ -290,6 +293,7 @@ public sealed partial class StubService
             if (restore)
             {
                 Directory.CreateDirectory(Path.GetDirectoryName(item.OriginalPath)!);
+                lock (_restored) _restored.Add(item.OriginalPath);
                 File.Move(stored, item.OriginalPath);
             }
             else File.Delete(stored);

@@ -23,8 +23,10 @@ public sealed class NotificationListenerTests(StubFixture stub)
         var completed = new TaskCompletionSource<ScanCompletedData>();
         var rtpState = new TaskCompletionSource<bool>();
         listener.ServiceReady += d => ready.TrySetResult(d);
-        listener.ScanProgress += d => progress.TrySetResult(d);
-        listener.ThreatFound += d => threat.TrySetResult(d);
+        var progressPaths = new List<string>(); // the scan log's rows, as the frames name them
+        var threatRowLogged = false;
+        listener.ScanProgress += d => { progressPaths.Add(d.CurrentPath); progress.TrySetResult(d); };
+        listener.ThreatFound += d => { threatRowLogged = progressPaths.Contains(d.Path); threat.TrySetResult(d); };
         listener.ScanCompleted += d => completed.TrySetResult(d);
         listener.RtpStateChanged += e => rtpState.TrySetResult(e);
         listener.Start();
@@ -41,12 +43,45 @@ public sealed class NotificationListenerTests(StubFixture stub)
         Assert.Equal("scan-under-test", (await StubFixture.WithinAsync(progress)).ScanId);
         var found = await StubFixture.WithinAsync(threat);
         Assert.Equal(("scan-under-test", eicarPath, "EICAR-Test-File"), (found.ScanId, found.Path, found.ThreatName));
+        Assert.True(threatRowLogged);
         var done = await StubFixture.WithinAsync(completed);
         Assert.Equal(("scan-under-test", 2L, 1), (done.ScanId, done.FilesScanned, done.ThreatsFound));
 
         await client.CallAsync("SetRtp", new JsonObject { ["enabled"] = true });
         Assert.True(await StubFixture.WithinAsync(rtpState));
         await client.CallAsync("SetRtp", new JsonObject { ["enabled"] = false });
+    }
+
+    [Fact]
+    public async Task A_file_blocked_by_real_time_protection_is_quarantined_and_a_restore_sticks()
+    {
+        using var listener = new NotificationListener();
+        var ready = new TaskCompletionSource<ServiceReadyData>();
+        var blocked = new TaskCompletionSource<RtpDetectionData>();
+        listener.ServiceReady += d => ready.TrySetResult(d);
+        listener.RtpDetection += d => blocked.TrySetResult(d);
+        listener.Start();
+        await StubFixture.WithinAsync(ready);
+        var client = new ServiceClient();
+        await client.CallAsync("SetRtp", new JsonObject { ["enabled"] = true });
+        try
+        {
+            var path = Path.Combine(stub.Root, "watched", "download-" + Guid.NewGuid() + ".com");
+            File.WriteAllText(path, StubFixture.Eicar);
+
+            Assert.Equal(path, (await StubFixture.WithinAsync(blocked)).Path);
+            async Task<List<JsonNode?>> QuarantinedAsync() =>
+                (await client.CallAsync("ListQuarantine"))!.AsArray().Where(q => (string?)q!["originalPath"] == path).ToList();
+            var item = Assert.Single(await QuarantinedAsync());
+            Assert.False(File.Exists(path));
+
+            await client.CallAsync("RestoreQuarantine", new JsonObject { ["id"] = (string?)item!["id"] });
+            await Task.Delay(TimeSpan.FromSeconds(3));
+            Assert.True(File.Exists(path));
+            Assert.Empty(await QuarantinedAsync());
+            File.Delete(path);
+        }
+        finally { await client.CallAsync("SetRtp", new JsonObject { ["enabled"] = false }); }
     }
 }
 

@@ -102,7 +102,7 @@ public sealed class TrayManager : IDisposable
         // Periodic state nag: first check 2 min after launch (so the app UI is up before any
         // toast), then every 24h.
         _nagTimer = new System.Threading.Timer(
-            _ => _ = CheckAndNagAsync(),
+            _ => System.Windows.Application.Current?.Dispatcher.InvokeAsync(CheckAndNagAsync),
             null,
             TimeSpan.FromMinutes(2),
             TimeSpan.FromHours(24));

@@ -57,13 +57,14 @@ public partial class QuarantineViewModel : ObservableObject, INavigationAware
             foreach (var node in list ?? [])
             {
                 if (node is null) continue;
+                var quarantinedAt = (string?)node["quarantinedAt"] ?? "";
                 Items.Add(new QuarantineItem
                 {
                     Id = (string?)node["id"] ?? "",
                     OriginalPath = (string?)node["originalPath"] ?? "",
                     ThreatName = (string?)node["threatName"] ?? "",
                     Sha256 = (string?)node["sha256"] ?? "",
-                    QuarantinedAt = (string?)node["quarantinedAt"] ?? "",
+                    QuarantinedAt = DateTime.TryParse(quarantinedAt, out var at) ? at.ToLocalTime().ToString("g") : quarantinedAt,
                     FileSize = FileSizeText.Format((long?)node["size"] ?? 0),
                 });
             }
