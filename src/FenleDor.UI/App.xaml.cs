@@ -196,8 +196,8 @@ public partial class App : System.Windows.Application
             main.Show();
             Resolve<MainViewModel>().Navigate("Scan");
             var scanVm = Resolve<ScanViewModel>();
-            var scanType = Directory.Exists(scanAfterLaunch) ? "custom" : "custom";
-            _ = scanVm.SelectAndStartCommand.ExecuteAsync(scanType);
+            scanVm.SelectedScanType = "custom";
+            _ = scanVm.CustomScanCommand.ExecuteAsync(Path.GetFullPath(scanAfterLaunch));
         }
         else if (!_runFromTray)
         {
@@ -240,12 +240,12 @@ public partial class App : System.Windows.Application
         }
     }
 
-    protected override async void OnExit(ExitEventArgs e)
+    protected override void OnExit(ExitEventArgs e)
     {
         if (Host is not null)
         {
             try { Resolve<TrayManager>().Dispose(); } catch { }
-            using (Host) await Host.StopAsync();
+            using (Host) Host.StopAsync().GetAwaiter().GetResult();
         }
 
         _singleInstanceMutex?.ReleaseMutex();

@@ -54,6 +54,8 @@ public partial class HistoryViewModel : ObservableObject, INavigationAware
     private bool isLoading;
     [ObservableProperty]
     private int selectedTab;
+    [ObservableProperty]
+    private string statusText = "";
 
     [RelayCommand]
     private async Task LoadAsync()
@@ -107,9 +109,11 @@ public partial class HistoryViewModel : ObservableObject, INavigationAware
                     });
                 }
             }
+            StatusText = "";
         }
         catch (Exception)
         {
+            StatusText = Strings.Quarantine_Unreachable;
         }
         finally
         {

@@ -78,7 +78,7 @@ public partial class ScheduleViewModel : ObservableObject
             return;
         try
         {
-            var doc = System.Text.Json.JsonDocument.Parse(File.ReadAllText(path));
+            using var doc = System.Text.Json.JsonDocument.Parse(File.ReadAllText(path));
             var root = doc.RootElement;
             if (root.TryGetProperty("QuickScan", out var q))
             {

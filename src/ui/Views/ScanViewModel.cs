@@ -140,7 +140,7 @@ public partial class ScanViewModel : ObservableObject
         {
             if (!IsPaused)
             {
-                ElapsedTime = _stopwatch.Elapsed.ToString(@"mm\:ss");
+                ElapsedTime = _stopwatch.Elapsed.ToString(_stopwatch.Elapsed.TotalHours >= 1 ? @"h\:mm\:ss" : @"mm\:ss");
             }
         };
 
@@ -260,15 +260,19 @@ public partial class ScanViewModel : ObservableObject
     }
 
     [RelayCommand]
-    private async Task CustomScanAsync()
+    private async Task CustomScanAsync(string? folder = null)
     {
-        var dialog = new OpenFolderDialog();
-        if (dialog.ShowDialog() != true) { return; }
+        if (folder is null)
+        {
+            var dialog = new OpenFolderDialog();
+            if (dialog.ShowDialog() != true) { return; }
+            folder = dialog.FolderName;
+        }
 
         await StartScanAsync(new JsonObject
         {
             ["type"] = "custom",
-            ["paths"] = new JsonArray { JsonValue.Create(dialog.FolderName) },
+            ["paths"] = new JsonArray { JsonValue.Create(folder) },
         }, Strings.Btn_CustomScan);
     }
 
@@ -440,7 +444,7 @@ public partial class ScanViewModel : ObservableObject
             string[]? scanPaths = scanPathsArray is null
                 ? null
                 : scanPathsArray.Select(p => (string?)p).Where(p => !string.IsNullOrEmpty(p)).Cast<string>().ToArray();
-            _ = Task.Run(() => EstimateFileCount(scanPaths));
+            _ = Task.Run(() => _estimatedTotalFiles = EstimateFileCount(scanPaths));
 
             // Cancel stale service scan (best-effort parallel while qTask runs)
             try { await _service.CallAsync("CancelScan").ConfigureAwait(false); } catch { /* no-op */ }
@@ -450,8 +454,15 @@ public partial class ScanViewModel : ObservableObject
 
             // Wait for parallel pre-work to finish
             await qTask.ConfigureAwait(false);
+            _scanCts.Token.ThrowIfCancellationRequested();
 
             var response = await _service.CallAsync("StartScan", parameters).ConfigureAwait(false);
+            if (_scanCts.Token.IsCancellationRequested)
+            {
+                // Cancelled while the start request was pending: stop the scan the service has just begun.
+                try { await _service.CallAsync("CancelScan").ConfigureAwait(false); } catch { /* no-op */ }
+                return;
+            }
             var responseId = (string?)response?["scanId"];
             if (!string.IsNullOrEmpty(responseId)) { _activeScanId = responseId; }
 
@@ -462,7 +473,7 @@ public partial class ScanViewModel : ObservableObject
             var scanDoneTask = _activeScanDone.Task;
 
             var pollTask = PollUntilDoneAsync(_scanCts.Token);
-            await Task.WhenAny(scanDoneTask, pollTask).ConfigureAwait(false);
+            await await Task.WhenAny(scanDoneTask, pollTask).ConfigureAwait(false);
 
             if (IsScanning)
             {
@@ -472,6 +483,7 @@ public partial class ScanViewModel : ObservableObject
         catch (OperationCanceledException) { /* user cancelled */ }
         catch (ServiceClient.IpcException ex)
         {
+            stepAnimationCts.Cancel();
             Dispatch(() =>
             {
                 _stopwatch.Stop();
@@ -488,6 +500,7 @@ public partial class ScanViewModel : ObservableObject
         }
         catch
         {
+            stepAnimationCts.Cancel();
             Dispatch(() =>
             {
                 _stopwatch.Stop();
@@ -517,6 +530,7 @@ public partial class ScanViewModel : ObservableObject
         await Task.Delay(1000, ct).ConfigureAwait(false);
         var gen = _scanGeneration;
         int consecutiveFalse = 0;
+        int failedPolls = 0;
         int pollRound = 0;
         var scanningMessages = new[]
         {
@@ -532,6 +546,7 @@ public partial class ScanViewModel : ObservableObject
             try
             {
                 var status = await _service.CallAsync("GetStatus").ConfigureAwait(false);
+                failedPolls = 0;
                 if (_scanGeneration != gen) { break; }
 
                 var running = status?["scanning"]?.GetValue<bool>() == true;
@@ -575,7 +590,7 @@ public partial class ScanViewModel : ObservableObject
                 if (!running) { consecutiveFalse++; } else { consecutiveFalse = 0; }
                 if (consecutiveFalse >= 3) { break; }
             }
-            catch { /* transient connection issues – keep polling */ }
+            catch (Exception) when (++failedPolls < 3) { /* transient connection issues – keep polling; the third failure in a row ends the scan as failed */ }
 
             await Task.Delay(1500, ct).ConfigureAwait(false);
         }
@@ -726,11 +741,12 @@ public partial class ScanViewModel : ObservableObject
 
     private async Task FinishScanAsync()
     {
-        if (!IsScanning || _scanCancelRequested) { return; }
+        // Claiming the done signal lets only one of the completion notification and the poll finish the scan.
+        if (!IsScanning || _scanCancelRequested || _activeScanDone?.TrySetResult(true) == false) { return; }
 
         _stopwatch.Stop();
         _timer.Stop();
-        ScanDuration = _stopwatch.Elapsed.ToString(@"mm\:ss");
+        ScanDuration = _stopwatch.Elapsed.ToString(_stopwatch.Elapsed.TotalHours >= 1 ? @"h\:mm\:ss" : @"mm\:ss");
         ElapsedTime = ScanDuration;
 
         // Fetch final status from service to make sure counts are exact
@@ -903,19 +919,20 @@ public partial class ScanViewModel : ObservableObject
             {
                 EstimatedFileCount = Strings.Scan_Varies;
                 EstimatedTime = Strings.Scan_Varies;
-                _estimatedTotalFiles = 50000;
+                if (!IsScanning) { _estimatedTotalFiles = 50000; } // a running scan keeps its own estimate
             });
             return;
         }
 
-        EstimateFileCount(paths);
-        var est = _estimatedTotalFiles;
+        var est = EstimateFileCount(paths);
         var minutes = Math.Max(1, est / 7500);
         var countStr = est < 1000 ? $"~{est}" : $"{est:N0}";
         var timeStr = minutes < 2 ? "~1 min" : $"~{minutes} min";
 
         Dispatch(() =>
         {
+            if (SelectedScanType != scanType) { return; } // a later selection owns the estimate
+            _estimatedTotalFiles = est;
             EstimatedFileCount = countStr;
             EstimatedTime = timeStr;
         });
@@ -927,15 +944,14 @@ public partial class ScanViewModel : ObservableObject
     /// the initial "~N files" display and the "Files Remaining" counter — the
     /// actual scan sets the real total once enumeration completes.
     /// </summary>
-    private void EstimateFileCount(string[]? paths)
+    private int EstimateFileCount(string[]? paths)
     {
         const int HardCapPerDir = 500_000;
         try
         {
             if (paths is null || paths.Length == 0)
             {
-                _estimatedTotalFiles = 50000;
-                return;
+                return 50000;
             }
 
             var total = 0;
@@ -952,11 +968,11 @@ public partial class ScanViewModel : ObservableObject
                 }
                 catch { /* ignore access errors */ }
             }
-            _estimatedTotalFiles = Math.Max(total, 100);
+            return Math.Max(total, 100);
         }
         catch
         {
-            _estimatedTotalFiles = 50000;
+            return 50000;
         }
     }
 }
