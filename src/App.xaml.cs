@@ -116,17 +116,17 @@ public partial class App : System.Windows.Application
             try { File.AppendAllText(logPath, $"[{DateTime.Now}] Dispatcher: {args.Exception}\n\n"); } catch { }
             try
             {
-                MessageBox.Show(string.Format(Zenvalia.AV.UI.Resources.Strings.Crash_Message, args.Exception.Message),
-                    Zenvalia.AV.UI.Resources.Strings.Crash_Title, MessageBoxButton.OK, MessageBoxImage.Error);
+                MessageBox.Show(string.Format(Strings.Crash_Message, args.Exception.Message),
+                    Strings.Crash_Title, MessageBoxButton.OK, MessageBoxImage.Error);
             }
             catch { }
             args.Handled = true;
         };
-        System.AppDomain.CurrentDomain.UnhandledException += (_, args) =>
+        AppDomain.CurrentDomain.UnhandledException += (_, args) =>
         {
             try { File.AppendAllText(logPath, $"[{DateTime.Now}] Domain: {args.ExceptionObject}\n\n"); } catch { }
         };
-        System.Threading.Tasks.TaskScheduler.UnobservedTaskException += (_, args) =>
+        TaskScheduler.UnobservedTaskException += (_, args) =>
         {
             try { File.AppendAllText(logPath, $"[{DateTime.Now}] Task: {args.Exception}\n\n"); } catch { }
             args.SetObserved();

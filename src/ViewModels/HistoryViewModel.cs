@@ -135,12 +135,12 @@ public class DetectionItem
 
     public string SourceLabel => Source switch
     {
-        "rtp" => Zenvalia.AV.UI.Resources.Strings.History_SourceRTP,
-        "quick" or "quick_scan" => Zenvalia.AV.UI.Resources.Strings.History_SourceQuickScan,
-        "full" or "full_scan" => Zenvalia.AV.UI.Resources.Strings.History_SourceFullScan,
-        "custom" or "targeted_scan" => Zenvalia.AV.UI.Resources.Strings.History_SourceTargetedScan,
-        "startup_monitor" => Zenvalia.AV.UI.Resources.Strings.History_SourceStartupMonitor,
-        "etw" => Zenvalia.AV.UI.Resources.Strings.History_SourceProcessMonitor,
+        "rtp" => Strings.History_SourceRTP,
+        "quick" or "quick_scan" => Strings.History_SourceQuickScan,
+        "full" or "full_scan" => Strings.History_SourceFullScan,
+        "custom" or "targeted_scan" => Strings.History_SourceTargetedScan,
+        "startup_monitor" => Strings.History_SourceStartupMonitor,
+        "etw" => Strings.History_SourceProcessMonitor,
         _ => Source
     };
 }
@@ -159,18 +159,18 @@ public class ScanItem
 
     public string TypeLabel => ScanType switch
     {
-        "quick" => Zenvalia.AV.UI.Resources.Strings.History_SourceQuickScan,
-        "full" => Zenvalia.AV.UI.Resources.Strings.History_SourceFullScan,
-        "custom" => Zenvalia.AV.UI.Resources.Strings.History_SourceTargetedScan,
+        "quick" => Strings.History_SourceQuickScan,
+        "full" => Strings.History_SourceFullScan,
+        "custom" => Strings.History_SourceTargetedScan,
         _ => ScanType
     };
 
     public string StatusLabel => Status switch
     {
-        "completed" => Zenvalia.AV.UI.Resources.Strings.History_StatusCompleted,
-        "cancelled" => Zenvalia.AV.UI.Resources.Strings.History_StatusCancelled,
-        "running" => Zenvalia.AV.UI.Resources.Strings.History_StatusRunning,
-        "failed" => Zenvalia.AV.UI.Resources.Strings.History_StatusFailed,
+        "completed" => Strings.History_StatusCompleted,
+        "cancelled" => Strings.History_StatusCancelled,
+        "running" => Strings.History_StatusRunning,
+        "failed" => Strings.History_StatusFailed,
         _ => Status
     };
 }

@@ -19,11 +19,11 @@ public partial class MainViewModel : ObservableObject
     [ObservableProperty]
     private string currentTag = "Dashboard";
     [ObservableProperty]
-    private string pageTitle = Zenvalia.AV.UI.Resources.Strings.Page_DashboardTitle;
+    private string pageTitle = Strings.Page_DashboardTitle;
     [ObservableProperty]
-    private string pageSubtitle = Zenvalia.AV.UI.Resources.Strings.Page_DashboardSub;
+    private string pageSubtitle = Strings.Page_DashboardSub;
     [ObservableProperty]
-    private string licenseLabel = Zenvalia.AV.UI.Resources.Strings.Common_Loading;
+    private string licenseLabel = Strings.Common_Loading;
     [ObservableProperty]
     private string versionLabel = $"v{System.Reflection.Assembly.GetExecutingAssembly().GetName().Version?.ToString(3) ?? "0.1.0"}";
     [ObservableProperty]
@@ -80,20 +80,20 @@ public partial class MainViewModel : ObservableObject
 
         var (title, subtitle) = GetPageMeta(tag);
         PageTitle = title;
-        PageSubtitle = IsExpired && tag == "Dashboard" ? Zenvalia.AV.UI.Resources.Strings.Page_TrialExpiredSub : subtitle;
+        PageSubtitle = IsExpired && tag == "Dashboard" ? Strings.Page_TrialExpiredSub : subtitle;
     }
 
     private static (string title, string subtitle) GetPageMeta(string tag) => tag switch
     {
-        "Dashboard" => (Zenvalia.AV.UI.Resources.Strings.Page_DashboardTitle, Zenvalia.AV.UI.Resources.Strings.Page_DashboardSub),
-        "Scan" => (Zenvalia.AV.UI.Resources.Strings.Page_ScanTitle, Zenvalia.AV.UI.Resources.Strings.Page_ScanSub),
-        "RTP" => (Zenvalia.AV.UI.Resources.Strings.Page_RTPTitle, Zenvalia.AV.UI.Resources.Strings.Page_RTPSub),
-        "Quarantine" => (Zenvalia.AV.UI.Resources.Strings.Page_QuarantineTitle, Zenvalia.AV.UI.Resources.Strings.Page_QuarantineSub),
-        "History" => (Zenvalia.AV.UI.Resources.Strings.Page_HistoryTitle, Zenvalia.AV.UI.Resources.Strings.Page_HistorySub),
-        "Schedule" => (Zenvalia.AV.UI.Resources.Strings.Page_ScheduleTitle, Zenvalia.AV.UI.Resources.Strings.Page_ScheduleSub),
-        "Updates" => (Zenvalia.AV.UI.Resources.Strings.Page_UpdatesTitle, Zenvalia.AV.UI.Resources.Strings.Page_UpdatesSub),
-        "Settings" => (Zenvalia.AV.UI.Resources.Strings.Page_SettingsTitle, Zenvalia.AV.UI.Resources.Strings.Page_SettingsSub),
-        "Activation" => (Zenvalia.AV.UI.Resources.Strings.Page_ActivationTitle, Zenvalia.AV.UI.Resources.Strings.Page_ActivationSub),
+        "Dashboard" => (Strings.Page_DashboardTitle, Strings.Page_DashboardSub),
+        "Scan" => (Strings.Page_ScanTitle, Strings.Page_ScanSub),
+        "RTP" => (Strings.Page_RTPTitle, Strings.Page_RTPSub),
+        "Quarantine" => (Strings.Page_QuarantineTitle, Strings.Page_QuarantineSub),
+        "History" => (Strings.Page_HistoryTitle, Strings.Page_HistorySub),
+        "Schedule" => (Strings.Page_ScheduleTitle, Strings.Page_ScheduleSub),
+        "Updates" => (Strings.Page_UpdatesTitle, Strings.Page_UpdatesSub),
+        "Settings" => (Strings.Page_SettingsTitle, Strings.Page_SettingsSub),
+        "Activation" => (Strings.Page_ActivationTitle, Strings.Page_ActivationSub),
         _ => (tag, "")
     };
 
@@ -103,7 +103,7 @@ public partial class MainViewModel : ObservableObject
         var detailVm = App.Resolve<QuarantineDetailViewModel>();
         detailView.SetItem(item, detailVm);
         CurrentView = detailView;
-        PageTitle = Zenvalia.AV.UI.Resources.Strings.Page_ThreatDetails;
+        PageTitle = Strings.Page_ThreatDetails;
         PageSubtitle = item.ThreatName;
     }
 }
