@@ -31,7 +31,7 @@ public partial class ScheduleViewModel : ObservableObject
 
     [ObservableProperty] private string statusText = "";
 
-    // Feedback del resultado del ultimo escaneo programado.
+    // Feedback on the result of the last scheduled scan.
     [ObservableProperty] private string lastScheduledScanResult = "";
 
     public ScheduleViewModel(NotificationListener notifications, ServiceClient service)
