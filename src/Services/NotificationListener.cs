@@ -166,7 +166,7 @@ public sealed class NotificationListener : IDisposable
                     if (errVal is not null)
                     {
                         UpdateFailed?.Invoke(errVal);
-                        UpdateCompleted?.Invoke(null!);  // null = failure marker
+                        UpdateCompleted?.Invoke(null);  // null = failure marker
                     }
                     else
                     {
@@ -256,7 +256,7 @@ public sealed class NotificationListener : IDisposable
         try { return node.GetValue<int>(); } catch { }
         try { return checked((long)node.GetValue<ulong>()); } catch { }
         try { return (long)node.GetValue<double>(); } catch { }
-        try { return long.TryParse(node.GetValue<string>(), out var q) ? q : 0; } catch { }
+        try { return long.TryParse(node.GetValue<string>(), out var parsed) ? parsed : 0; } catch { }
         return 0;
     }
 }

@@ -121,9 +121,8 @@ public partial class DashboardViewModel : ObservableObject, INavigationAware
 
             try
             {
-                var q = await _service.CallAsync("ListQuarantine");
-                var count = (q as JsonArray)?.Count ?? 0;
-                QuarantineCount = count.ToString();
+                var quarantine = await _service.CallAsync("ListQuarantine");
+                QuarantineCount = ((quarantine as JsonArray)?.Count ?? 0).ToString();
             }
             catch (Exception)
             {

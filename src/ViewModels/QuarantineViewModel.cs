@@ -293,15 +293,14 @@ public partial class RTPViewModel : ObservableObject
     {
         try
         {
-            var status = await _service.CallAsync("GetStatus", null);
+            var status = await _service.CallAsync("GetStatus");
             if (status == null) return;
 
             Application.Current?.Dispatcher.Invoke(() =>
             {
                 RtpBlockedTotal = GetLong(status, "rtpBlockedTotal");
                 RtpBlockedToday = GetLong(status, "rtpBlockedToday");
-                var epoch = GetLong(status, "rtpLastThreatTime");
-                LastThreatTime = FormatEpoch(epoch);
+                LastThreatTime = FormatEpoch(GetLong(status, "rtpLastThreatTime"));
             });
         }
         catch { }
@@ -327,7 +326,7 @@ public partial class RTPViewModel : ObservableObject
     {
         try
         {
-            var status = await _service.CallAsync("GetStatus", null);
+            var status = await _service.CallAsync("GetStatus");
             if (status == null) return false;
 
             var effectivelyEnabled = status["rtpEnabled"]?.GetValue<bool>() ?? false;
@@ -345,8 +344,7 @@ public partial class RTPViewModel : ObservableObject
             SyncPauseState();
             RtpBlockedTotal = GetLong(status, "rtpBlockedTotal");
             RtpBlockedToday = GetLong(status, "rtpBlockedToday");
-            var epoch = GetLong(status, "rtpLastThreatTime");
-            LastThreatTime = FormatEpoch(epoch);
+            LastThreatTime = FormatEpoch(GetLong(status, "rtpLastThreatTime"));
             return true;
         }
         catch (Exception)

@@ -123,7 +123,7 @@ public partial class ScanViewModel : ObservableObject
     private string? _activeScanId;
     private int _estimatedTotalFiles;
     private long _serviceTotalFiles; // true enumerated total from GetStatus (0 = unknown)
-    private int _qCountBefore;
+    private int _quarantineCountBefore;
     private bool _scanCancelRequested;
     private string? _previousFilePath; // track previous file to avoid duplicates
     private int _scanGeneration; // incremented on each new scan to detect stale updates
@@ -430,14 +430,14 @@ public partial class ScanViewModel : ObservableObject
         {
             // Parallel pre-work: cancel the stale service scan AND fetch quarantine
             // count simultaneously.
-            var qTask = Task.Run(async () =>
+            var quarantineCountTask = Task.Run(async () =>
             {
                 try
                 {
-                    var qResp = await _service.CallAsync("ListQuarantine").ConfigureAwait(false);
-                    _qCountBefore = (qResp as JsonArray)?.Count ?? 0;
+                    var quarantineList = await _service.CallAsync("ListQuarantine").ConfigureAwait(false);
+                    _quarantineCountBefore = (quarantineList as JsonArray)?.Count ?? 0;
                 }
-                catch { _qCountBefore = 0; }
+                catch { _quarantineCountBefore = 0; }
             });
 
             var scanPathsArray = parameters["paths"] as JsonArray;
@@ -446,14 +446,14 @@ public partial class ScanViewModel : ObservableObject
                 : scanPathsArray.Select(p => (string?)p).Where(p => !string.IsNullOrEmpty(p)).Cast<string>().ToArray();
             _ = Task.Run(() => _estimatedTotalFiles = EstimateFileCount(scanPaths));
 
-            // Cancel stale service scan (best-effort parallel while qTask runs)
+            // Cancel stale service scan (best-effort parallel while quarantineCountTask runs)
             try { await _service.CallAsync("CancelScan").ConfigureAwait(false); } catch { /* no-op */ }
 
             // Wait for the service to fully stop before starting the new scan (avoids "StartScan already active" race)
             await WaitForScanToStopAsync(_scanCts.Token).ConfigureAwait(false);
 
             // Wait for parallel pre-work to finish
-            await qTask.ConfigureAwait(false);
+            await quarantineCountTask.ConfigureAwait(false);
             _scanCts.Token.ThrowIfCancellationRequested();
 
             var response = await _service.CallAsync("StartScan", parameters).ConfigureAwait(false);
@@ -767,12 +767,12 @@ public partial class ScanViewModel : ObservableObject
 
         try
         {
-            var qResp = await _service.CallAsync("ListQuarantine").ConfigureAwait(false);
-            var qAfter = (qResp as JsonArray)?.Count ?? 0;
+            var quarantineList = await _service.CallAsync("ListQuarantine").ConfigureAwait(false);
+            var quarantineCountAfter = (quarantineList as JsonArray)?.Count ?? 0;
             Dispatch(() =>
             {
-                Quarantined = qAfter;
-                ThreatsFound = Math.Max(ThreatsFound, Math.Max(0, qAfter - _qCountBefore));
+                Quarantined = quarantineCountAfter;
+                ThreatsFound = Math.Max(ThreatsFound, Math.Max(0, quarantineCountAfter - _quarantineCountBefore));
             });
         }
         catch { /* quarantine count is best-effort; don't block scan completion UI */ }
@@ -960,11 +960,10 @@ public partial class ScanViewModel : ObservableObject
                 if (!Directory.Exists(path)) continue;
                 try
                 {
-                    var count = Directory.EnumerateFiles(path, "*",
+                    total += Directory.EnumerateFiles(path, "*",
                         new EnumerationOptions { RecurseSubdirectories = true, IgnoreInaccessible = true, AttributesToSkip = FileAttributes.ReparsePoint })
                         .Take(HardCapPerDir)
                         .Count();
-                    total += count;
                 }
                 catch { /* ignore access errors */ }
             }

@@ -135,17 +135,14 @@ public partial class UpdatesViewModel : ObservableObject, INavigationAware
 
         try
         {
-            var req = new JsonObject { ["currentVersion"] = CurrentVersion };
-            var result = await _service.CallAsync("CheckAppUpdate", req);
+            var result = await _service.CallAsync("CheckAppUpdate", new JsonObject { ["currentVersion"] = CurrentVersion });
 
             var available = (bool?)result?["available"] == true;
 
             if (available)
             {
-                var latest = (string?)result?["latestVersion"] ?? "";
-                var notes = (string?)result?["releaseNotes"] ?? "";
-                LatestVersion = latest;
-                ReleaseNotes = notes;
+                LatestVersion = (string?)result?["latestVersion"] ?? "";
+                ReleaseNotes = (string?)result?["releaseNotes"] ?? "";
                 SetState(available: true);
 
                 if (LicenseValid)
